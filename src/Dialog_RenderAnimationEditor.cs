@@ -11,6 +11,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 using System.Security;
 using System.IO;
@@ -206,7 +207,7 @@ namespace BRAVINOR
             // taken before any animation is applied, so closing without keeping restores the pose
             // the pawn had when the editor opened.
             this.pawn = pawn;
-            this.pose = pose ?? PawnPoseUtility.GetPoseController(pawn, create: true);
+            this.pose = pose ?? PawnPoseUtility.GetPoseController(pawn, createIfMissing: true);
             this.backupNodes = this.pose != null ? MO_RenderAnimUtility.CloneNodes(this.pose.nodes) : new List<PawnPoseNodeData>();
 
             // Enter and Escape do not close the editor, the game keeps running, and clicks outside

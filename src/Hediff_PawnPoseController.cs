@@ -3,6 +3,7 @@
  * pawn.
  */
 using System.Collections.Generic;
+using System.Linq;
 using Verse;
 
 namespace BRAVINOR

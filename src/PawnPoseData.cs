@@ -133,7 +133,7 @@ namespace BRAVINOR
 
     public static class PawnPoseUtility
     {
-        public static Hediff_PawnPoseController GetPoseController(Pawn pawn, bool createIfMissing = false)
+        public static Hediff_PawnPoseController GetPoseController(this Pawn pawn, bool createIfMissing = false)
         {
             // Returns null for a null pawn or one without a hediff set, and every patch treats
             // that as no changes.

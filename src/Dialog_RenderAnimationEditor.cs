@@ -2421,7 +2421,8 @@ namespace BRAVINOR
         }
         /// <summary>
         /// The list element is always written, even when empty. Null keys are skipped, and a key
-        /// with null data is written with default values. Vectors use the "(x, y, z)" form with
+        /// with null data is written with default values. The pose values go inside the key's
+        /// data element, as MO_RenderAnimKeyframe holds them. Vectors use the "(x, y, z)" form with
         /// invariant numbers, which ParseVector2/ParseVector3 read back.
         /// </summary>
         private void AppendKeyframeListXml(StringBuilder sb, string listName, List<MO_RenderAnimKeyframe> keyframes)
@@ -2439,11 +2440,13 @@ namespace BRAVINOR
                     sb.AppendLine("          <li>");
                     sb.AppendLine("            <tick>" + key.tick + "</tick>");
                     sb.AppendLine("            <length>" + key.length + "</length>");
-                    sb.AppendLine("            <offset>(" + F(d.offset.x) + ", " + F(d.offset.y) + ", " + F(d.offset.z) + ")</offset>");
-                    sb.AppendLine("            <layerOffset>" + F(d.layerOffset) + "</layerOffset>");
-                    sb.AppendLine("            <pivotOffset>(" + F(d.pivotOffset.x) + ", " + F(d.pivotOffset.y) + ")</pivotOffset>");
-                    sb.AppendLine("            <angle>" + F(d.angle) + "</angle>");
-                    sb.AppendLine("            <scale>(" + F(d.scale.x) + ", " + F(d.scale.y) + ")</scale>");
+                    sb.AppendLine("            <data>");
+                    sb.AppendLine("              <offset>(" + F(d.offset.x) + ", " + F(d.offset.y) + ", " + F(d.offset.z) + ")</offset>");
+                    sb.AppendLine("              <layerOffset>" + F(d.layerOffset) + "</layerOffset>");
+                    sb.AppendLine("              <pivotOffset>(" + F(d.pivotOffset.x) + ", " + F(d.pivotOffset.y) + ")</pivotOffset>");
+                    sb.AppendLine("              <angle>" + F(d.angle) + "</angle>");
+                    sb.AppendLine("              <scale>(" + F(d.scale.x) + ", " + F(d.scale.y) + ")</scale>");
+                    sb.AppendLine("            </data>");
                     sb.AppendLine("          </li>");
                 }
             }
@@ -2530,8 +2533,9 @@ namespace BRAVINOR
 
         /// <summary>
         /// A missing list gives an empty list. Each key's length is at least 1, and missing values
-        /// default to zero offsets, pivot and angle and a scale of (1, 1). The result is sorted by
-        /// tick.
+        /// default to zero offsets, pivot and angle and a scale of (1, 1). The values are read from
+        /// the key's data element, or from the key itself in the older flat form. The result is
+        /// sorted by tick.
         /// </summary>
         private static List<MO_RenderAnimKeyframe> ReadKeyframeList(XmlNode trackNode, string listName)
         {
@@ -2553,12 +2557,13 @@ namespace BRAVINOR
                 key.length = Mathf.Max(1, XmlInt(node, "length", 1));
 
                 PawnPoseDirectionalData data = new PawnPoseDirectionalData();
+                XmlNode dataNode = node.SelectSingleNode("data") ?? node;
 
-                data.offset = ParseVector3(XmlText(node, "offset", "(0, 0, 0)"));
-                data.layerOffset = XmlFloat(node, "layerOffset", 0f);
-                data.pivotOffset = ParseVector2(XmlText(node, "pivotOffset", "(0, 0)"));
-                data.angle = XmlFloat(node, "angle", 0f);
-                data.scale = ParseVector2(XmlText(node, "scale", "(1, 1)"));
+                data.offset = ParseVector3(XmlText(dataNode, "offset", "(0, 0, 0)"));
+                data.layerOffset = XmlFloat(dataNode, "layerOffset", 0f);
+                data.pivotOffset = ParseVector2(XmlText(dataNode, "pivotOffset", "(0, 0)"));
+                data.angle = XmlFloat(dataNode, "angle", 0f);
+                data.scale = ParseVector2(XmlText(dataNode, "scale", "(1, 1)"));
 
                 key.data = data;
 

@@ -415,9 +415,9 @@ namespace BRAVINOR
             }
 
             Rect inner = rect.ContractedBy(8f);
-            // The scroll content has a fixed height of 760 px for all the rows below; it does not
-            // depend on what is selected.
-            Rect viewRect = new Rect(0f, 0f, inner.width - 16f, 760f);
+            // The scroll content has a fixed height of 850 px, enough for all the rows below (they
+            // end with the copy row at 844 px); it does not depend on what is selected.
+            Rect viewRect = new Rect(0f, 0f, inner.width - 16f, 850f);
 
             Widgets.BeginScrollView(inner, ref editorScroll, viewRect);
 

@@ -53,6 +53,9 @@ namespace BRAVINOR.Tests
             host.Execute("click ArrowRight #1");
             string head = Line(host.Execute("render"), "Head");
             Assert.StartsWith("Head hidden layer 50 offset (0.01, 0.00, 0.34)", head);
+            host.Execute("scroll 900 500 20");
+            host.Execute("click 删除控制");
+            Assert.StartsWith("Head drawn layer 50 offset (0.00, 0.00, 0.34)", Line(host.Execute("render"), "Head"));
         }
 
         [Fact]

@@ -185,7 +185,7 @@ namespace BRAVINOR.Example
             foreach (PawnRenderNodeResult r in res.nodes)
                 sb.Append('\n').Append(string.Format(CultureInfo.InvariantCulture,
                     "{0} {1} layer {2:0.##} offset {3} pivot {4} angle {5:0.##} scale {6} material {7}",
-                    r.node, r.drawn ? "drawn" : "hidden", r.layer, r.offset, r.pivot, r.rotation.eulerAngles.y, r.scale, r.material?.name ?? "-"));
+                    r.node, r.drawn ? "drawn" : "hidden", r.layer, r.offset, r.pivot, r.rotation.eulerAngles.y, r.scale, r.material == null ? "-" : r.material.name + " shader " + r.material.shader?.name));
             return sb.ToString();
         }
     }

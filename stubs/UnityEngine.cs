@@ -127,7 +127,7 @@ namespace UnityEngine
     public class Texture2D : Texture { public Texture2D(string name) { this.name = name; } }
     public class RenderTexture : Texture { }
     public class Shader { public string name; }
-    public class Material { public string name; public Texture mainTexture; public Shader shader; }
+    public class Material { public string name; public Texture mainTexture; public Shader shader; public Color color = Color.white; }
 
     public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
     public enum TextAnchor { UpperLeft, UpperCenter, MiddleLeft, MiddleCenter }

@@ -39,7 +39,7 @@ namespace Verse
     public class ThingDef : Def { public PawnRenderNodeProperties renderTree; }
     public class PawnKindDef : Def { }
     public class JobDef : Def { }
-    public class ShaderTypeDef : Def { public string shaderPath; }
+    public class ShaderTypeDef : Def { public string shaderPath; public Shader Shader => new Shader { name = shaderPath }; }
     public class BodyPartDef : Def { }
     public class PawnRenderNodeTagDef : Def { }
     public class WeatherDef : Def { public float rainRate; public float snowRate; }

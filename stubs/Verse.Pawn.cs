@@ -281,6 +281,12 @@ namespace Verse
         public List<PawnRenderNodeProperties> children;
     }
 
+    public static class MaterialPool
+    {
+        public static Material MatFrom(Texture2D tex, Shader shader, Color color) =>
+            new Material { name = tex.name, mainTexture = tex, shader = shader, color = color };
+    }
+
     public class Graphic
     {
         private readonly string path;

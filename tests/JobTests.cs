@@ -70,8 +70,8 @@ namespace BRAVINOR.Tests
             host.Execute("click ArrowRight #6");
             string render = host.Execute("render North");
             Assert.Equal("Head drawn layer 51 offset (0.00, 0.00, 0.34) pivot (0.00, 0.00, 0.00) angle 1 scale (1.00, 1.00, 1.00) " +
-                "material Things/Pawn/Humanlike/Heads/Male_Average_east", Line(render, "Head"));
-            Assert.EndsWith("Hairs/Short_north", Line(render, "Hair"));
+                "material Things/Pawn/Humanlike/Heads/Male_Average_east shader Custom/Cutout", Line(render, "Head"));
+            Assert.EndsWith("Hairs/Short_north shader Custom/Cutout", Line(render, "Hair"));
         }
 
         [Fact]

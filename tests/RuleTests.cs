@@ -8,7 +8,7 @@ using static BRAVINOR.Tests.JobTests;
 
 namespace BRAVINOR.Tests
 {
-    /// <summary>The rules the jobs rest on: clip conditions and selection, key evaluation, per-facing data, node keys, export and import, load repairs.</summary>
+    /// <summary>The rules the jobs rest on: clip conditions and selection, key evaluation, per-facing data, shader override, node keys, export and import, load repairs.</summary>
     public class RuleTests
     {
         /// <summary>Puts the pawn (and the game clock) into the named state; "" leaves it as made.</summary>
@@ -136,6 +136,19 @@ namespace BRAVINOR.Tests
             host.Execute("click ArrowRight #1");
             Assert.Contains("offset (0.01, 0.00, 0.34)", Line(host.Execute("render South"), "Head"));
             Assert.Contains("offset (0.00, 0.00, 0.34)", Line(host.Execute("render North"), "Head"));
+        }
+
+        [Fact]
+        public void ShaderOverrideDrawsOnThatNodeOnlyUntilRestored()
+        {
+            Host host = NewHost();
+            foreach (string c in new[] { "gizmo Pose editor", "click Head", "scroll 900 500 20", "click 选择原版 Shader", "click Transparent" })
+                host.Execute(c);
+            string render = host.Execute("render");
+            Assert.EndsWith("Heads/Male_Average_south shader Map/Transparent", Line(render, "Head"));
+            Assert.EndsWith("Hairs/Short_south shader Custom/Cutout", Line(render, "Hair"));
+            host.Execute("click 恢复原始 Shader");
+            Assert.EndsWith("Heads/Male_Average_south shader Custom/Cutout", Line(host.Execute("render"), "Head"));
         }
 
         [Fact]

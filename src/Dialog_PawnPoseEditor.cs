@@ -44,6 +44,8 @@ namespace BRAVINOR
 
         private Vector2 treeScroll;
         private Vector2 editorScroll;
+        /// <summary>Text typed into each slider's field, by row label, with the value it gave.</summary>
+        private readonly Dictionary<string, (string text, float value)> typedTexts = new Dictionary<string, (string text, float value)>();
 
         /// <summary>
         /// The selected view and its record are always set together; the editor draws only when
@@ -415,9 +417,10 @@ namespace BRAVINOR
             }
 
             Rect inner = rect.ContractedBy(8f);
-            // The scroll content has a fixed height of 850 px, enough for all the rows below (they
-            // end with the copy row at 844 px); it does not depend on what is selected.
-            Rect viewRect = new Rect(0f, 0f, inner.width - 16f, 850f);
+            // The scroll content has a fixed height of 880 px, enough for all the rows below (they
+            // end with the full-record copy button under the copy row at 874 px); it does not
+            // depend on what is selected.
+            Rect viewRect = new Rect(0f, 0f, inner.width - 16f, 880f);
 
             Widgets.BeginScrollView(inner, ref editorScroll, viewRect);
 
@@ -679,7 +682,8 @@ namespace BRAVINOR
                         : "原始 Shader";
             }
 
-            if (Widgets.ButtonText(new Rect(copyRow.x + 370f, copyRow.y, 130f, 28f), "复制完整记录"))
+            // Below the other three, as the column is too narrow for a fourth button beside them.
+            if (Widgets.ButtonText(new Rect(copyRow.x, copyRow.y + 34f, 130f, 28f), "复制完整记录"))
             {
                 // A newline-separated dump that joins the position and layout info from the views
                 // with every field of the record and the shader choice.
@@ -815,8 +819,10 @@ namespace BRAVINOR
 
             TraverseNode(rootNode, 0, "0");
 
-            // Selects the first node only when nothing has been selected yet. A manual refresh
-            // therefore keeps the current selection instead of jumping back to the root.
+            // The list holds new views, so a manual refresh finds the selected node again by its
+            // path and key and keeps it selected instead of jumping back to the root. The first
+            // node is selected only when nothing is selected or the selected node is gone.
+            selectedView = nodeViews.FirstOrDefault(v => v.path == selectedView?.path && v.key == selectedView.key);
             if (selectedView == null && nodeViews.Count > 0)
             {
                 selectedView = nodeViews[0];
@@ -1013,18 +1019,24 @@ namespace BRAVINOR
 
             value = Widgets.HorizontalSlider(sliderTrackRect, value, min, max);
 
-            // The field is refilled from the current value every frame. Typed text is applied only
-            // when it differs from that formatted value and parses as a float, and it is then
-            // clamped to the range. Text that fails to parse leaves the value unchanged.
+            // The field shows the text typed into it while the value is still the one that text
+            // gave, so a partial number such as "-" or "0." can be typed; otherwise it is refilled
+            // from the current value. Typed text is applied only when it parses as a float, and it
+            // is then clamped to the range, which shows the clamped value. Text that fails to parse
+            // leaves the value unchanged.
             string buffer = value.ToString("0.##");
+            if (typedTexts.TryGetValue(label, out var typed) && typed.value == value) buffer = typed.text;
             string newBuffer = Widgets.TextField(fieldRect, buffer);
 
             if (newBuffer != buffer)
             {
+                bool clamped = false;
                 if (float.TryParse(newBuffer, out float parsed))
                 {
                     value = Mathf.Clamp(parsed, min, max);
+                    clamped = value != parsed;
                 }
+                typedTexts[label] = (newBuffer, clamped ? float.NaN : value);
             }
 
             if (Widgets.ButtonImage(minusRect, MO_PoseTex.ArrowLeft))

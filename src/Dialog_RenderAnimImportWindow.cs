@@ -123,10 +123,10 @@ namespace BRAVINOR
             );
             GUI.color = Color.white;
 
-            // The result is assigned back every frame, so typing here changes the listed folder at
-            // once. The field is 176 pixels narrower than the bar to leave room for the two
-            // 70-pixel buttons on its right.
-            currentDir = Widgets.TextField(
+            // Typing here changes the listed folder at once, and a changed folder clears the
+            // selection and scroll like the other folder changes. The field is 176 pixels narrower
+            // than the bar to leave room for the two 70-pixel buttons on its right.
+            string typedDir = Widgets.TextField(
                 new Rect(
                     rect.x + 8f,
                     rect.y + 28f,
@@ -135,6 +135,13 @@ namespace BRAVINOR
                 ),
                 currentDir
             );
+
+            if (typedDir != currentDir)
+            {
+                currentDir = typedDir;
+                selectedPath = null;
+                scroll = Vector2.zero;
+            }
 
             if (
                 Widgets.ButtonText(
@@ -148,9 +155,10 @@ namespace BRAVINOR
                 )
             )
             {
-                // GetParent returns null at a filesystem root, and then the button does nothing.
+                // GetParent returns null at a filesystem root, and an emptied field has no parent
+                // either; then the button does nothing.
                 DirectoryInfo parent =
-                    Directory.GetParent(currentDir);
+                    currentDir.NullOrEmpty() ? null : Directory.GetParent(currentDir);
 
                 if (parent != null)
                 {

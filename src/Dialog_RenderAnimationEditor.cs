@@ -31,7 +31,7 @@ namespace BRAVINOR
 
     /// <summary>
     /// Editor window that holds all clip, selection, playback and preview state in instance fields.
-    /// Playback in DoWindowContents advances playTick by one per call of that method, not per game
+    /// Playback in DoWindowContents advances playTick by one per repaint of the window, not per game
     /// tick.
     /// </summary>
     public class Dialog_RenderAnimationEditor : Window
@@ -85,6 +85,8 @@ namespace BRAVINOR
 
         private Vector2 trackScroll;
         private Vector2 propertyScroll;
+        /// <summary>Text typed into each slider's value box, by row label, with the value it gave.</summary>
+        private readonly Dictionary<string, (string text, float value)> typedTexts = new Dictionary<string, (string text, float value)>();
         /// <summary>
         /// Timeline scroll position. The ruler and the name column are drawn outside the scroll
         /// view, so they subtract this value by hand to stay aligned with the scrolled rows.
@@ -240,9 +242,6 @@ namespace BRAVINOR
                 return;
             }
 
-            // Hotkeys are handled before any widget is drawn in this call.
-            HandleHotkeys();
-
             Widgets.DrawBoxSolid(inRect, C_Bg);
 
             // Fixed strip sizes; the centre preview takes the rest. With the initial 1380x900 size
@@ -278,11 +277,15 @@ namespace BRAVINOR
             PanelFrame(timelineRect, "时间线  Tick " + Mathf.RoundToInt(playTick) + "/" + clip.duration);
             DrawTimeline(PanelInner(timelineRect));
 
-            // Playback step. Because only a value above duration wraps, the tick equal to duration
-            // is shown as a frame. For duration 60 with loop on, the tick goes 59 → 60 → 61 → 0;
-            // with loop off it stops at 60 and clears isPlaying. ApplyToRuntime runs on every
-            // step, so the pose follows the playhead.
-            if (isPlaying)
+            // Hotkeys are handled after the widgets, so a focused text field takes its keys first.
+            HandleHotkeys();
+
+            // Playback step, taken once per repaint (once per drawn frame), not on the other GUI
+            // events of the frame. Because only a value above duration wraps, the tick equal to
+            // duration is shown as a frame. For duration 60 with loop on, the tick goes 59 → 60 →
+            // 61 → 0; with loop off it stops at 60 and clears isPlaying. ApplyToRuntime runs on
+            // every step, so the pose follows the playhead.
+            if (isPlaying && Event.current.type == EventType.Repaint)
             {
                 playTick += 1f;
                 if (playTick > clip.duration)
@@ -356,7 +359,7 @@ namespace BRAVINOR
             x += 36f;
 
             // Play/pause. It restarts from 0 when already at or past the end. It does not apply
-            // here, because the playback branch in DoWindowContents applies on the next call.
+            // here, because the playback branch in DoWindowContents applies on the next repaint.
             if (Widgets.ButtonText(new Rect(x, y, 38f, h), isPlaying ? "▐▐" : "▶"))
             {
                 isPlaying = !isPlaying;
@@ -2923,18 +2926,27 @@ namespace BRAVINOR
                 min,
                 max);
 
-            // The box shows at most two decimals, so 0.125 appears as "0.13". A new value is
-            // parsed only when the text differs from that display.
+            // The box shows at most two decimals, so 0.125 appears as "0.13", unless it shows the
+            // text typed into it while the value is still the one that text gave, so a partial
+            // number such as "-" or "0." can be typed. A new value is parsed only when the text
+            // differs from that display; a clamped number shows the clamped value.
             string text = value.ToString("0.##");
+            if (typedTexts.TryGetValue(label, out var typed) && typed.value == value)
+                text = typed.text;
 
             string newText = Widgets.TextField(
                 valueBoxRect,
                 text);
 
-            if (newText != text &&
-                float.TryParse(newText, out float t))
+            if (newText != text)
             {
-                value = Mathf.Clamp(t, min, max);
+                bool clamped = false;
+                if (float.TryParse(newText, out float t))
+                {
+                    value = Mathf.Clamp(t, min, max);
+                    clamped = value != t;
+                }
+                typedTexts[label] = (newText, clamped ? float.NaN : value);
             }
 
             if (Widgets.ButtonImage(

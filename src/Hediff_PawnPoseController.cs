@@ -30,12 +30,14 @@ namespace BRAVINOR
         }
 
         /// <summary>
-        /// Used when rendering, and never creates entries. Nodes without settings return null, and
-        /// the patches then leave them alone.
+        /// Used when rendering, and never creates entries. Empty keys find the Unknown entry, as in
+        /// GetOrCreateNode. Nodes without settings return null, and the patches then leave them
+        /// alone.
         /// </summary>
         public PawnPoseNodeData GetNode(string key)
         {
-            if (nodes == null || key.NullOrEmpty()) return null;
+            if (nodes == null) return null;
+            if (key.NullOrEmpty()) key = "Unknown";
             return nodes.FirstOrDefault(x => x.nodeKey == key);
         }
 

@@ -71,7 +71,10 @@ namespace Verse
             GUI.Record(checkOn ? "Checkbox[x]" : "Checkbox[ ]", label, rect);
         }
 
-        /// <summary>A click takes the focus; while focused, typed characters append and Backspace removes the last one.</summary>
+        /// <summary>
+        /// A click takes the focus; while focused, the field takes every key: typed characters append,
+        /// Backspace removes the last one, and the others (Delete at the caret's end) change nothing.
+        /// </summary>
         public static string TextField(Rect rect, string text)
         {
             text ??= "";
@@ -80,8 +83,9 @@ namespace Verse
             if (GUI.Clicked(rect)) focusedField = id;
             else if (focusedField == id && e.type == EventType.KeyDown)
             {
-                if (e.keyCode == KeyCode.Backspace) { if (text.Length > 0) text = text.Substring(0, text.Length - 1); e.Use(); }
-                else if (e.character != '\0' && !char.IsControl(e.character)) { text += e.character; e.Use(); }
+                if (e.keyCode == KeyCode.Backspace) { if (text.Length > 0) text = text.Substring(0, text.Length - 1); }
+                else if (e.character != '\0' && !char.IsControl(e.character)) text += e.character;
+                e.Use();
             }
             GUI.Record(focusedField == id ? "TextField(focused)" : "TextField", text, rect);
             return text;

@@ -96,6 +96,15 @@ namespace BRAVINOR.Tests
             host.Execute("gizmo Animation editor");
             AddTwoKeys(host);
             Assert.Equal("229.41", Angle(host));
+            // The selected key's Angle box takes Delete and Space: the key stays and play does not start.
+            foreach (string c in new[] { "click 1500 197", "key Delete", "key Space" })
+                host.Execute(c);
+            Assert.Contains("Tick 28/60", host.Execute("frame 时间线"));
+            Assert.Equal("229.41", Angle(host));
+            // Playing steps once per repaint, not on the key's own event too.
+            host.Execute("click 1000 400");
+            host.Execute("key Space");
+            Assert.Contains("Tick 29/60", host.Execute("frame 时间线"));
             host.Execute("key Home");
             Assert.Equal("81.18", Angle(host));
             host.Execute("click CloseXSmall");

@@ -1350,7 +1350,7 @@ namespace BRAVINOR
 
             // Content width is the clip length in pixels plus 80 px of slack, but never less than
             // the visible area. Duration 60 at 10 px per tick gives 680 px.
-            float duration = Mathf.Max(
+            float contentW = Mathf.Max(
                 clip.duration * timelinePixelsPerTick + 80f,
                 rightRows.width);
 
@@ -1361,7 +1361,7 @@ namespace BRAVINOR
             Rect content = new Rect(
                 0f,
                 0f,
-                duration,
+                contentW,
                 contentH);
 
             // Input is handled before BeginScrollView, in window coordinates, with timelineScroll
@@ -1399,14 +1399,14 @@ namespace BRAVINOR
                     (!row.directionRow || selectedDirection == row.direction);
 
                 Widgets.DrawBoxSolid(
-                    new Rect(0f, rowY, duration, rowH),
+                    new Rect(0f, rowY, contentW, rowH),
                     trackSelected
                         ? C_AccentDim.ToTransparent(0.20f)
                         : (rowIndex % 2 == 0 ? C_Row0 : C_Row1));
 
                 if (trackSelected)
                     Widgets.DrawBoxSolid(
-                        new Rect(0f, rowY, duration, 2f),
+                        new Rect(0f, rowY, contentW, 2f),
                         C_Accent.ToTransparent(0.60f));
 
                 // A facing row draws that facing's keys and a shared track's parent row draws the

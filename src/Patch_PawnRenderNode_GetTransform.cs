@@ -23,13 +23,13 @@ namespace BRAVINOR
             var ctrl = PawnPoseUtility.GetPoseController(parms.pawn);
             if (ctrl == null) return;
 
-            var node = ctrl.GetNode(PawnPoseUtility.GetNodeKey(__instance));
-            if (node == null || !node.enabled) return;
+            var data = ctrl.GetNode(PawnPoseUtility.GetNodeKey(__instance));
+            if (data == null || !data.enabled) return;
 
             // With per-facing settings on, a node locked to South uses the south set even while
             // the pawn faces East.
-            Rot4 useFacing = node.overrideFacing ? node.facing : parms.facing;
-            var d = node.DataFor(useFacing);
+            Rot4 useFacing = data.overrideFacing ? data.facing : parms.facing;
+            var d = data.DataFor(useFacing);
 
             // Each adjustment builds on the game's values, so zero offset, zero pivot shift, zero
             // angle and unit scale leave the node unchanged.

@@ -338,8 +338,7 @@ namespace BRAVINOR
         {
             try
             {
-                Graphic graphic = node?.PrimaryGraphic;
-                Texture tex = graphic?.MatSingle?.mainTexture;
+                Texture tex = node?.PrimaryGraphic?.MatSingle?.mainTexture;
 
                 if (tex != null)
                 {
@@ -553,21 +552,19 @@ namespace BRAVINOR
             {
                 List<FloatMenuOption> options = new List<FloatMenuOption>();
 
-                // Lists every loaded ShaderTypeDef as a menu option. localDef is copied per
-                // iteration so that each option's delegate captures its own def.
+                // Lists every loaded ShaderTypeDef as a menu option; each option's delegate captures
+                // its own def.
                 foreach (ShaderTypeDef def in DefDatabase<ShaderTypeDef>.AllDefsListForReading)
                 {
-                    ShaderTypeDef localDef = def;
-
                     options.Add(new FloatMenuOption(
-                        localDef.defName + " / " + localDef.shaderPath,
+                        def.defName + " / " + def.shaderPath,
                         delegate
                         {
                             // This delegate runs after the menu closes, in a later frame, when the
                             // local changed flag no longer exists. It therefore invalidates the
                             // pawn itself.
                             selectedData.overrideShaderType = true;
-                            selectedData.shaderTypeDef = localDef;
+                            selectedData.shaderTypeDef = def;
                             DirtyPawn();
                         }
                     ));
@@ -903,9 +900,7 @@ namespace BRAVINOR
         {
             try
             {
-                Graphic graphic = node?.PrimaryGraphic;
-                Material mat = graphic?.MatSingle;
-                Shader shader = mat?.shader;
+                Shader shader = node?.PrimaryGraphic?.MatSingle?.shader;
                 return shader != null ? shader.name : "None";
             }
             catch

@@ -1379,9 +1379,6 @@ namespace BRAVINOR
                 ref timelineScroll,
                 content);
 
-            // Declared outside the loop; it is used only for the playhead position after the rows
-            // are drawn.
-            float x;
             for (int rowIndex = 0;
                  rowIndex < rows.Count;
                  rowIndex++)
@@ -1451,7 +1448,7 @@ namespace BRAVINOR
                 }
             }
             // 播放头线
-            x =
+            float x =
                 playTick *
                 timelinePixelsPerTick;
             // The playhead line and its marker are drawn inside the scroll view, in content
@@ -2091,7 +2088,6 @@ namespace BRAVINOR
                 if (alreadyAdded)
                     continue;
 
-                MO_RenderAnimNodeView localView = view;
                 // Menu entries are indented two spaces per tree depth to show the hierarchy.
                 string indent = new string(' ', view.depth * 2);
 
@@ -2103,7 +2099,7 @@ namespace BRAVINOR
                             // The new track is appended and selected on its parent row before the
                             // clip is reapplied.
                             MO_RenderAnimTrack newTrack =
-                                new MO_RenderAnimTrack(localView.key, localView.path);
+                                new MO_RenderAnimTrack(view.key, view.path);
 
                             clip.tracks.Add(newTrack);
                             selectedTrackIndex = clip.tracks.Count - 1;
@@ -2201,9 +2197,7 @@ namespace BRAVINOR
                         PawnPoseDirectionalData value =
                             MO_RenderAnimUtility.EvaluateTrack(track, playTick, true, facing);
 
-                        PawnPoseDirectionalData target = data.DataFor(facing);
-
-                        MO_RenderAnimUtility.CopyData(value, target);
+                        MO_RenderAnimUtility.CopyData(value, data.DataFor(facing));
                     }
                 }
                 else

@@ -736,8 +736,7 @@ namespace BRAVINOR
             }
 
             int lasted =
-                Find.TickManager.TicksGame -
-                active.startTick;
+                active.LastedTicks;
 
             // Time is counted in ticks since the start. Looping wraps it: duration 60 at 130 ticks
             // gives 10. A non-looping clip plays up to and including time = duration. After that,

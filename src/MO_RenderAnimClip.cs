@@ -409,7 +409,7 @@ namespace BRAVINOR
                 return null;
             }
 
-            PawnPoseNodeData node = new PawnPoseNodeData(source.nodeKey)
+            return new PawnPoseNodeData(source.nodeKey)
             {
                 enabled = source.enabled,
                 hidden = source.hidden,
@@ -424,8 +424,6 @@ namespace BRAVINOR
                 overrideShaderType = source.overrideShaderType,
                 shaderTypeDef = source.shaderTypeDef
             };
-
-            return node;
         }
 
         /// <summary>

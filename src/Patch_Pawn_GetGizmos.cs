@@ -19,7 +19,7 @@ namespace BRAVINOR
             foreach (var g in __result)
                 yield return g;
 
-            Command_Action cmd = new Command_Action
+            yield return new Command_Action
             {
                 defaultLabel = "MO_PawnPoseEditor_Gizmo".Translate(),
                 defaultDesc = "MO_PawnPoseEditor_Desc".Translate(),
@@ -32,7 +32,6 @@ namespace BRAVINOR
                     Find.WindowStack.Add(new Dialog_PawnPoseEditor(__instance, ctrl));
                 }
             };
-            yield return cmd;
         }
     }
 }

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace BRAVINOR.Tests
 {
-    /// <summary>One short test per job of shared/PLAN.md, driven through the host as a player would.</summary>
+    /// <summary>One short test per job the mod offers, driven through the host as a player would.</summary>
     public class JobTests
     {
         public static Host NewHost()
